@@ -27,9 +27,9 @@ public class Client
             var userInfo = url.UserInfo;
             if (!string.IsNullOrEmpty(userInfo))
             {
-                // Only the first colon separates user from password, so a password containing ':'
-                // is cut at its next colon; "u:p" gives user "u", password "p".
-                var s = userInfo.Split(':');
+                // Only the first colon separates user from password, so a password may contain ':';
+                // "u:p:q" gives user "u", password "p:q".
+                var s = userInfo.Split(':', 2);
                 user = s[0];
                 pwd = s.Length > 1 ? s[1] : null;
             }

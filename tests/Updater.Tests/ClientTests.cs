@@ -120,4 +120,18 @@ public class ClientTests
         ex = Assert.Throws<Exception>(() => Client.Run(url, programDir, null, null, false));
         Assert.Contains(url + "?ListFiles", ex.Message);
     }
+
+    [Fact]
+    public void RunSignsInWithPasswordHoldingColon()
+    {
+        WriteFile(serverDir, "a.txt", "server");
+        var url = StartUpdateServer("u", "p:q");
+
+        var ex = Assert.Throws<HttpRequestException>(() => Client.Run(url, programDir, null, null, false));
+        Assert.Equal(HttpStatusCode.Unauthorized, ex.StatusCode);
+        Assert.Empty(Directory.GetFileSystemEntries(programDir));
+
+        Client.Run(url.Replace("http://", "http://u:p:q@"), programDir, null, null, false);
+        Assert.Equal("server", File.ReadAllText(Path.Combine(programDir, "a.txt")));
+    }
 }
