@@ -197,9 +197,9 @@ public class Client
         {
             var process = GetProcessRunningInFolder(programDir).FirstOrDefault();
             if (process == null) return;
-            // MainModule is read again without a guard and can throw if the process exits between
-            // the check and here.
-            Trace.WriteLine($"running process {process.Id} {process.MainModule?.FileName}");
+            // Reported by id and name, which are already known, so a process that exits meanwhile
+            // does not end the update.
+            Trace.WriteLine($"running process {process.Id} {process.ProcessName}");
             Thread.Sleep(3000);
         }
     }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -133,5 +134,21 @@ public class ClientTests
 
         Client.Run(url.Replace("http://", "http://u:p:q@"), programDir, null, null, false);
         Assert.Equal("server", File.ReadAllText(Path.Combine(programDir, "a.txt")));
+    }
+
+    [Fact]
+    public void RunWithWaitUpdatesAfterProgramInFolderExits()
+    {
+        WriteFile(serverDir, "a.txt", "server");
+        WriteFile(programDir, "a.txt", "local");
+        var sleep = Path.Combine(programDir, "sleep");
+        File.Copy("/bin/sleep", sleep);
+        var started = DateTime.UtcNow;
+        using var process = Process.Start(sleep, "3");
+
+        Assert.Equal(0, Program.Main([StartUpdateServer(), programDir, "--wait"]));
+        Assert.True(process.HasExited);
+        Assert.Equal("server", File.ReadAllText(Path.Combine(programDir, "a.txt")));
+        Assert.True(File.GetLastWriteTimeUtc(Path.Combine(programDir, "a.txt")) > started.AddSeconds(2.5));
     }
 }
