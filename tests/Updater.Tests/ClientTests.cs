@@ -104,6 +104,7 @@ public class ClientTests
         var ex = Assert.Throws<Exception>(() => Client.Run(url, programDir, null, null, false));
         Assert.Contains("outside", ex.Message);
         Assert.False(File.Exists(Path.Combine(programDir, "../x.txt")));
+        Assert.Empty(Directory.GetFileSystemEntries(programDir));
 
         // a download that does not match the listed hash: the local file stays as it was
         WriteFile(programDir, "mismatch.txt", "local");
