@@ -65,7 +65,8 @@ public class Client
                 // get server file path
                 var serverPath = serverFile.Path;
                 // encode windows seperated path then rebuild with forwardslash https://github.com/dotnet/runtime/issues/21627
-                var encodedServerPath = string.Join('/', serverPath.Split('\\', '/').Select(WebUtility.UrlEncode));
+                // percent-encoded as a url path, so a space goes as %20 and not as '+'
+                var encodedServerPath = string.Join('/', serverPath.Split('\\', '/').Select(Uri.EscapeDataString));
 
                 // get local file and check for update
                 var localPath = Path.Combine(programDir, serverPath);
@@ -187,6 +188,8 @@ public class Client
 
             if (modulePath != null && modulePath.StartsWith(baseDir, StringComparison.InvariantCultureIgnoreCase))
                 yield return process;
+            else
+                process.Dispose();
         }
     }
 
@@ -195,7 +198,7 @@ public class Client
         // Polls every 3 s with no timeout, returning only once no process runs from the folder.
         while (true)
         {
-            var process = GetProcessRunningInFolder(programDir).FirstOrDefault();
+            using var process = GetProcessRunningInFolder(programDir).FirstOrDefault();
             if (process == null) return;
             // Reported by id and name, which are already known, so a process that exits meanwhile
             // does not end the update.

@@ -56,8 +56,8 @@ public static class UpdateServer
                 }
                 else
                 {
-                    // the client url-encodes each part of the path, a space arrives as '+'
-                    var filePath = Path.Combine(folder, WebUtility.UrlDecode(request.Url.AbsolutePath[basePath.Length..]));
+                    // the path is percent-decoded as a url path, where '+' stays '+'
+                    var filePath = Path.Combine(folder, Uri.UnescapeDataString(request.Url.AbsolutePath[basePath.Length..]));
                     if (File.Exists(filePath)) body = File.ReadAllBytes(filePath);
                     else response.StatusCode = 404;
                 }
