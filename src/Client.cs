@@ -45,9 +45,6 @@ public class Client
         HttpClient.DefaultRequestHeaders.AcceptEncoding.Add(new StringWithQualityHeaderValue("gzip"));
         HttpClient.Timeout = TimeSpan.FromMinutes(5);
 
-        // Unused here.
-        var fileRequest = new FileDescriptor();
-
         // get update files list
         var fileListUrl = updateUrl + "?ListFiles";
         // The list is fetched before waiting for processes, so a server failure ends the run
