@@ -29,9 +29,9 @@ public class Client
             {
                 // Only the first colon separates user from password, so a password may contain ':';
                 // "u:p:q" gives user "u", password "p:q".
-                var s = userInfo.Split(':', 2);
-                user = s[0];
-                pwd = s.Length > 1 ? s[1] : null;
+                var userAndPwd = userInfo.Split(':', 2);
+                user = userAndPwd[0];
+                pwd = userAndPwd.Length > 1 ? userAndPwd[1] : null;
             }
         }
             
@@ -143,11 +143,11 @@ public class Client
         if (file.MD5Hash != md5)
         {
             // md5 check error -> store broken file in temp dir to investigate
-            var missedPath = Path.Combine(Path.GetTempPath(), Path.GetFileName(file.FilePath));
+            var brokenFilePath = Path.Combine(Path.GetTempPath(), Path.GetFileName(file.FilePath));
             // The copy goes to the temp folder under its bare file name, overwriting an earlier
             // copy with the same name.
-            File.WriteAllBytes(missedPath, data);
-            Trace.WriteLine(missedPath);
+            File.WriteAllBytes(brokenFilePath, data);
+            Trace.WriteLine(brokenFilePath);
             throw new Exception($"md5 hash error on downloaded file {file.Url} {md5} != {file.MD5Hash}");
         }
 
